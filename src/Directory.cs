@@ -140,6 +140,8 @@ namespace ValroVel.VPP.DropBox
         public override EPiServer.Web.Hosting.UnifiedFile[] GetFiles()
         {
             var files = new List<File>();
+            // As in GetDirectories, metadata taken from a parent listing is fetched again for its Contents.
+            if (_metaData.Contents == null) __metaData = null;
             // Child paths are VirtualPath plus the entry name, which relies on folder paths ending
             // in a slash, as child folders are given below.
             foreach (var f in _metaData.Contents)
@@ -197,8 +199,7 @@ namespace ValroVel.VPP.DropBox
         {
             get {
                 var files = new List<VirtualFileBase>();
-                // Folders are listed first; GetDirectories refreshes metadata that lacks Contents,
-                // so GetFiles then reads a filled listing.
+                // Folders are listed first.
                 files.AddRange(GetDirectories());
                 files.AddRange(GetFiles());
                 return files;

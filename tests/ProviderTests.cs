@@ -122,9 +122,10 @@ namespace Tests
         {
             var settings = Account.Settings();
             settings["MetaDataRetries"] = "30";
+            settings["cloudPath"] = "Public";
             var provider = Account.Start(settings);
             var client = provider.DropNetClient;
-            var late = Path.Combine(Account.Folder, "Public/Site/late");
+            var late = Path.Combine(Account.Folder, "Public/late");
             var appear = Task.Delay(150).ContinueWith(t => System.IO.Directory.CreateDirectory(late));
             Assert.True(provider.DirectoryExists("/Dropbox/late/"));
             Assert.NotSame(client, provider.DropNetClient);

@@ -1,6 +1,6 @@
 // A copy of the example's sample account in a temporary folder, which the DropNet stand-in serves to
-// every test and to the example site run by SiteTests, and the provider's settings as the example's
-// web.config gives them.
+// every test and to the example site run by SiteTests, and provider settings like those in the
+// example's web.config.
 using System;
 using System.Collections.Specialized;
 using System.IO;

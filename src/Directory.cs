@@ -82,22 +82,6 @@ namespace ValroVel.VPP.DropBox
                 __metaData = value;
             }
         }
-
-        /// <summary>
-        /// Metadata taken from a parent listing can lack Contents; clearing the cache makes the
-        /// next read fetch this folder's own listing.
-        /// </summary>
-        List<MetaData> _contents
-        {
-            get
-            {
-                if (_metaData.Contents == null)
-                {
-                    __metaData = null;
-                }
-                return _metaData.Contents;
-            }
-        }
         #endregion
 
         #region Constructors
@@ -156,9 +140,14 @@ namespace ValroVel.VPP.DropBox
         public override EPiServer.Web.Hosting.UnifiedFile[] GetFiles()
         {
             var files = new List<File>();
+            // As in GetDirectories, metadata taken from a parent listing is fetched again for its Contents.
+            if (_metaData.Contents == null)
+            {
+                __metaData = null;
+            }
             // Child paths are VirtualPath plus the entry name, which relies on folder paths ending
             // in a slash, as child folders are given below.
-            foreach (var f in _contents)
+            foreach (var f in _metaData.Contents)
             {
                 if (!f.Is_Dir && !f.Is_Deleted)
                     files.Add(new File(this, Provider, VirtualPath + f.Name, false, f));
@@ -169,7 +158,13 @@ namespace ValroVel.VPP.DropBox
         public override EPiServer.Web.Hosting.UnifiedDirectory[] GetDirectories()
         {
             var dirs = new List<Directory>();
-            foreach (var d in _contents)
+            // Metadata taken from a parent listing can lack Contents; clearing the cache makes the
+            // next read fetch this folder's own listing.
+            if (_metaData.Contents == null)
+            {
+                __metaData = null;
+            }
+            foreach (var d in _metaData.Contents)
             {
                 if (d.Is_Dir && !d.Is_Deleted)
                     dirs.Add(new Directory(Provider, VirtualPath + d.Name + "/", false, d, this));
@@ -207,7 +202,8 @@ namespace ValroVel.VPP.DropBox
         {
             get {
                 var files = new List<VirtualFileBase>();
-                // Folders are listed first.
+                // Folders are listed first; GetDirectories refreshes metadata that lacks Contents,
+                // so GetFiles then reads a filled listing.
                 files.AddRange(GetDirectories());
                 files.AddRange(GetFiles());
                 return files;

@@ -27,6 +27,7 @@ namespace ValroVel.VPP.DropBox
         private Directory _root;
         private DynamicDataStore _summaryStore;
         private Dictionary<string, Summary> _summaries;
+        private readonly object _summariesLock = new object();
 
         #endregion
 
@@ -201,11 +202,13 @@ namespace ValroVel.VPP.DropBox
             File file = null;
             try
             {
-                // Only FileNotFoundException is turned into null; the DirectoryNotFoundException
-                // thrown for a deleted file passes to the caller.
+                // A missing, non-file or deleted item is turned into null.
                 file = new File(dir, this, virtualPath, false);
             }
             catch (FileNotFoundException)
+            {
+            }
+            catch (DirectoryNotFoundException)
             {
             }
             return file;
@@ -263,29 +266,33 @@ namespace ValroVel.VPP.DropBox
 
         /// <summary>
         /// Loaded once and reused until ResetSummaries clears it; a MissingMethodException during
-        /// loading triggers exactly one more attempt, and a second failure propagates.
+        /// loading triggers exactly one more attempt, and a second failure propagates. Loading and
+        /// clearing hold one lock, so concurrent requests see only a fully loaded dictionary.
         /// </summary>
         internal Dictionary<string, Summary> Summaries
         {
             get
             {
-                if (_summaries == null)
+                lock (_summariesLock)
                 {
-                    try
+                    if (_summaries == null)
                     {
-                        LoadSummaries();
-                    }
+                        try
+                        {
+                            LoadSummaries();
+                        }
 #pragma warning disable
-                    catch (MissingMethodException)
-                    {
-                        //there is a strange bug which causes the following
-                        //System.MissingMethodException: Constructor on type 'Microsoft.Speech.Internal.TTSEngineInstaller' not found.
-                        //try again
-                        LoadSummaries();
-                    }
+                        catch (MissingMethodException)
+                        {
+                            //there is a strange bug which causes the following
+                            //System.MissingMethodException: Constructor on type 'Microsoft.Speech.Internal.TTSEngineInstaller' not found.
+                            //try again
+                            LoadSummaries();
+                        }
 #pragma warning restore
+                    }
+                    return _summaries;
                 }
-                return _summaries;
             }
         }
 
@@ -304,7 +311,10 @@ namespace ValroVel.VPP.DropBox
 
         internal void ResetSummaries()
         {
-            _summaries = null;
+            lock (_summariesLock)
+            {
+                _summaries = null;
+            }
         }
     }
 }

@@ -108,7 +108,7 @@ namespace ValroVel.VPP.DropBox
 
         public override long Length
         {
-            get { return (Int64)_metaData.Bytes; }
+            get { return _metaData.Bytes; }
         }
 
 
@@ -155,7 +155,7 @@ namespace ValroVel.VPP.DropBox
 
         public override UnifiedDirectory Parent
         {
-            get { return _parent; ; }
+            get { return _parent; }
         }
 
         public override EPiServer.Web.Hosting.IUnifiedSummary Summary
